@@ -112,7 +112,7 @@ namespace Microsoft.SharePoint.Portal
         /// <summary>The host's page where a user enters credentials for an application.</summary>
         public static string GetCredentialEntryUrl(string application)
         {
-            return "/_layouts/SsoCredentialEntry.aspx?Application=" + Uri.EscapeDataString(application);
+            return "/SsoCredentialEntry.aspx?Application=" + Uri.EscapeDataString(application);
         }
     }
 }
