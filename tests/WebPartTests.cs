@@ -23,6 +23,9 @@ public class WebPartTests
         SSOPageViewerWP part = new SSOPageViewerWP { DestinationURL = "http://legacy/login.aspx", EncryptionPassword = "s3cret", SSOApplication = "EmployeeDirectory" };
         string query = Regex.Match(Render(part), "src =\"http://legacy/login.aspx\\?([^\"]+)\"").Groups[1].Value;
         Assert.Equal("UserName=ALLEMEXINC\\Writer&Password=<password>", part.DecryptString(HttpUtility.UrlDecode(query)));
+
+        part.DestinationURL = "http://legacy/R&D/login.aspx";
+        Assert.StartsWith("<iframe id=\"ViewerSSO\" src =\"http://legacy/R&amp;D/login.aspx?", Render(part));
     }
 
     [Fact]
@@ -40,7 +43,9 @@ public class WebPartTests
         using (OdbcConnection conn = new OdbcConnection("Driver={SQL Server};Database=" + database + ";"))
         {
             conn.Open();
+            new OdbcCommand("PRAGMA journal_mode=WAL", conn).ExecuteNonQuery();
             new OdbcCommand("CREATE TABLE Employees (Name TEXT)", conn).ExecuteNonQuery();
+            new OdbcCommand("CREATE TABLE [R&D] (Name TEXT)", conn).ExecuteNonQuery();
             foreach (string name in new[] { "Ann", "Bob" })
             {
                 OdbcCommand insert = new OdbcCommand("INSERT INTO Employees (Name) VALUES (?)", conn);
@@ -60,6 +65,15 @@ public class WebPartTests
         html = Render(part);
         Assert.Contains("no such table: Missing", html);
         Assert.DoesNotContain("Connection successful", html);
+        // SQLite removes the WAL file when the last connection to the database closes.
+        Assert.False(File.Exists(database + "-wal"));
+
+        part.TableName = "R&D";
+        Assert.EndsWith("Number of records in the R&amp;D table: 0", Render(part));
+        part.TableName = "Q&A";
+        Assert.Contains("no such table: Q&amp;A", Render(part));
+        part.DatabaseName = "Sales;2026";
+        Assert.Contains(";Database={Sales;2026};Uid=", Render(part));
         File.Delete(database);
     }
 

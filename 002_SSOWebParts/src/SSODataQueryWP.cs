@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
+using System.Net;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
@@ -135,6 +136,7 @@ namespace SSO.WebParts
                 // Return the string value for the client username.
                 IntPtr ip = IntPtr.Zero;
                 IntPtr ip1 = IntPtr.Zero;
+                OdbcConnection conn = null;
 
                 try
                 {
@@ -144,10 +146,13 @@ namespace SSO.WebParts
                     ip1 = Marshal.SecureStringToBSTR(creds.Password);
                     string retreivedUserName = Marshal.PtrToStringBSTR(ip);
                     string retreivedPassword = Marshal.PtrToStringBSTR(ip1);
-                    string connstring = "Driver={SQL Server};Server=" + this.databaseServerName + ";Database=" + this.databaseName + ";Uid=" + retreivedUserName + ";Pwd=" + retreivedPassword + ";";
-                    writer.Write("<BR>Connection string: " + connstring.Replace(";Pwd=" + retreivedPassword + ";", ";Pwd=********;") + "<BR><BR>");
+                    OdbcConnectionStringBuilder builder = new OdbcConnectionStringBuilder();
+                    builder["Server"] = this.databaseServerName;
+                    builder["Database"] = this.databaseName;
+                    string connstring = "Driver={SQL Server};" + builder.ConnectionString + ";Uid=" + retreivedUserName + ";Pwd=" + retreivedPassword + ";";
+                    writer.Write("<BR>Connection string: " + WebUtility.HtmlEncode(connstring.Replace(";Pwd=" + retreivedPassword + ";", ";Pwd=********;")) + "<BR><BR>");
 
-                    OdbcConnection conn = new OdbcConnection(connstring);
+                    conn = new OdbcConnection(connstring);
                     OdbcCommand cmd = new OdbcCommand("SELECT * FROM " + QuoteTableName(tableName), conn);
                     conn.Open();
 
@@ -156,9 +161,8 @@ namespace SSO.WebParts
                     adapter.TableMappings.Add("Table", tableName);
                     adapter.Fill(ds);
 
-                    conn.Close();
                     writer.Write("<B><FONT COLOR=GREEN>Connection successful!!!<B></FONT></B><BR><BR>");
-                    writer.Write("Number of records in the " + tableName  + " table: " + ds.Tables[0].Rows.Count.ToString());
+                    writer.Write("Number of records in the " + WebUtility.HtmlEncode(tableName)  + " table: " + ds.Tables[0].Rows.Count.ToString());
                 }
                 finally
                 {
@@ -170,6 +174,10 @@ namespace SSO.WebParts
                     if (IntPtr.Zero != ip1)
                     {
                         Marshal.ZeroFreeBSTR(ip1);
+                    }
+                    if (null != conn)
+                    {
+                        conn.Close();
                     }
 
                 }
@@ -183,10 +191,11 @@ namespace SSO.WebParts
                     writer.Write("<A HREF=" + url + "><BR>Click here to save your credentials.</A>");
                     return;
                 }
+                writer.Write(WebUtility.HtmlEncode(ssex.Message));
             }
             catch (Exception e)
             {
-                writer.Write(e.Message);
+                writer.Write(WebUtility.HtmlEncode(e.Message));
             }
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
+using System.Net;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
@@ -120,7 +121,7 @@ namespace SSO.WebParts
                     string retrievedUsername = Marshal.PtrToStringBSTR(ip);
                     string retrievedPassword = Marshal.PtrToStringBSTR(ip1);
 
-                    writer.Write("<iframe id=\"ViewerSSO\" src =\"" + BuildURL(retrievedUsername, retrievedPassword) + "\" width=\"100%\" height=\"600px\"></iframe>");
+                    writer.Write("<iframe id=\"ViewerSSO\" src =\"" + WebUtility.HtmlEncode(BuildURL(retrievedUsername, retrievedPassword)) + "\" width=\"100%\" height=\"600px\"></iframe>");
                 }
                 finally
                 {
