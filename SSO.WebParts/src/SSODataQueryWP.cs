@@ -134,18 +134,18 @@ namespace SSO.WebParts
                 SsoCredentials creds = provider.GetCredentials(sSOApplication);       
 
                 // Return the string value for the client username.
-                IntPtr ip = IntPtr.Zero;
-                IntPtr ip1 = IntPtr.Zero;
+                IntPtr userNameBstr = IntPtr.Zero;
+                IntPtr passwordBstr = IntPtr.Zero;
                 OdbcConnection conn = null;
 
                 try
                 {
-                    ip = Marshal.SecureStringToBSTR(creds.UserName);
+                    userNameBstr = Marshal.SecureStringToBSTR(creds.UserName);
 
                     // Return the string value for the client password.
-                    ip1 = Marshal.SecureStringToBSTR(creds.Password);
-                    string retreivedUserName = Marshal.PtrToStringBSTR(ip);
-                    string retreivedPassword = Marshal.PtrToStringBSTR(ip1);
+                    passwordBstr = Marshal.SecureStringToBSTR(creds.Password);
+                    string retreivedUserName = Marshal.PtrToStringBSTR(userNameBstr);
+                    string retreivedPassword = Marshal.PtrToStringBSTR(passwordBstr);
                     OdbcConnectionStringBuilder builder = new OdbcConnectionStringBuilder();
                     builder["Server"] = this.databaseServerName;
                     builder["Database"] = this.databaseName;
@@ -167,13 +167,13 @@ namespace SSO.WebParts
                 finally
                 {
                     // This frees th BSTR string value.
-                    if (IntPtr.Zero != ip)
+                    if (IntPtr.Zero != userNameBstr)
                     {
-                        Marshal.ZeroFreeBSTR(ip);
+                        Marshal.ZeroFreeBSTR(userNameBstr);
                     }
-                    if (IntPtr.Zero != ip1)
+                    if (IntPtr.Zero != passwordBstr)
                     {
-                        Marshal.ZeroFreeBSTR(ip1);
+                        Marshal.ZeroFreeBSTR(passwordBstr);
                     }
                     if (null != conn)
                     {

@@ -109,30 +109,30 @@ namespace SSO.WebParts
                 SsoCredentials creds = provider.GetCredentials(sSOApplication);
                            
                 // Return the string value for the client username.
-                IntPtr ip = IntPtr.Zero;
-                IntPtr ip1 = IntPtr.Zero;
+                IntPtr userNameBstr = IntPtr.Zero;
+                IntPtr passwordBstr = IntPtr.Zero;
 
                 try
                 {
-                    ip = Marshal.SecureStringToBSTR(creds.UserName);
+                    userNameBstr = Marshal.SecureStringToBSTR(creds.UserName);
 
                     // Return the string value for the client password.
-                    ip1 = Marshal.SecureStringToBSTR(creds.Password);
-                    string retrievedUsername = Marshal.PtrToStringBSTR(ip);
-                    string retrievedPassword = Marshal.PtrToStringBSTR(ip1);
+                    passwordBstr = Marshal.SecureStringToBSTR(creds.Password);
+                    string retrievedUsername = Marshal.PtrToStringBSTR(userNameBstr);
+                    string retrievedPassword = Marshal.PtrToStringBSTR(passwordBstr);
 
                     writer.Write("<iframe id=\"ViewerSSO\" src =\"" + WebUtility.HtmlEncode(BuildURL(retrievedUsername, retrievedPassword)) + "\" width=\"100%\" height=\"600px\"></iframe>");
                 }
                 finally
                 {
                     // This frees th BSTR string value.
-                    if (IntPtr.Zero != ip)
+                    if (IntPtr.Zero != userNameBstr)
                     {
-                        Marshal.ZeroFreeBSTR(ip);
+                        Marshal.ZeroFreeBSTR(userNameBstr);
                     }
-                    if (IntPtr.Zero != ip1)
+                    if (IntPtr.Zero != passwordBstr)
                     {
-                        Marshal.ZeroFreeBSTR(ip1);
+                        Marshal.ZeroFreeBSTR(passwordBstr);
                     }
 
                 }
