@@ -45,16 +45,15 @@ namespace Custom.SSOProvider
         public Microsoft.SharePoint.Portal.SingleSignon.Application.ApplicationInfo GetApplicationInfo(string AppID)
         {
             // Create the Application Info object. Set values to the store name, type = group, set administrator id
-            Microsoft.SharePoint.Portal.SingleSignon.Application.ApplicationInfo appInfo = new Microsoft.SharePoint.Portal.SingleSignon.Application.ApplicationInfo(
+            // AppID is ignored, so every application ID gets the same group definition with
+            // Windows credentials, user name and password contents.
+            return new Microsoft.SharePoint.Portal.SingleSignon.Application.ApplicationInfo(
                 "CustomSSOProvider",
                 "CustomSSOProvider",
                 Microsoft.SharePoint.Portal.SingleSignon.Application.ApplicationType.GroupWindows,
                 "ssoadmin@corp.example",
                 SsoCredentialContents.WindowsCredentials |
                 SsoCredentialContents.UserName | SsoCredentialContents.Password);
-            // AppID is ignored, so every application ID gets the same group definition with
-            // Windows credentials, user name and password contents.
-            return appInfo;
         }
 
         ///<summary>The GetCredentialManagementURL method is not used</summary>

@@ -163,8 +163,7 @@ namespace SSO.WebParts
 		    sQueryString.Append("&");
 		    sQueryString.Append("Password=");
 		    sQueryString.Append(Password);
-            string EncryptedQueryString = EncryptString(sQueryString.ToString());
-            return EncryptedQueryString;
+            return EncryptString(sQueryString.ToString());
         }
         
         private byte[] PasswordHash()
